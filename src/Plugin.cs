@@ -44,7 +44,7 @@ namespace VoiceGrunts
         public const int MaxPackCount = 9;
 
         private const string SoundsFolderName = "Sounds";
-        private const string VoicePackPrefix = "VoicePack";
+        internal const string VoicePackPrefix = "VoicePack";
         private const string KnockedFolderName = "Knocked";
         private const string DiveGruntFolderName = "DiveGrunt";
         private const string TauntsFolderName = "Taunts";
@@ -59,7 +59,7 @@ namespace VoiceGrunts
         /// </summary>
         private const float Audio3DMinDistance = 8f;
         private const float Audio3DMaxDistance = 60f;
-        private const float AudioHeightOffset = 0.9f;
+        internal const float AudioHeightOffset = 0.9f;
         internal static ManualLogSource Log;
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace VoiceGrunts
         /// present it is 4.
         /// </summary>
         private static int _installedPackCount;
-        private static ConfigEntry<int> _selectedVoicePack;
+        internal static ConfigEntry<int> _selectedVoicePack;
 
         /// <summary>
         /// Clamps on read so that a config value edited by hand outside the range still gives a
@@ -1180,7 +1180,7 @@ namespace VoiceGrunts
         /// Uses the same tier mapping as PickSwingClipIndex, so an index chosen there lands in the
         /// same list when the same power is passed here.
         /// </summary>
-        private static SoundVariant? PickSwingGrunt(int voicePackId, float normalizedPower, int clipIndex = -1)
+        internal static SoundVariant? PickSwingGrunt(int voicePackId, float normalizedPower, int clipIndex = -1)
         {
             int packId = ResolveVoicePackId(voicePackId);
             string key = VoicePackPrefix + packId + "/" + GetSwingTierFolder(normalizedPower);
