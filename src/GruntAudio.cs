@@ -11,7 +11,7 @@ namespace VoiceGrunts
     {
         internal static void PlayMovementGrunt(PlayerAudio playerAudio, Plugin.SoundVariant? variant)
         {
-            if (variant == null || playerAudio == null)
+            if (variant == null)
                 return;
 
             Play(playerAudio, variant);

@@ -8,9 +8,8 @@ namespace VoiceGrunts
     {
         private static readonly Dictionary<ulong, Channel> _channels = new Dictionary<ulong, Channel>();
 
-        internal static void Play(PlayerAudio playerAudio, Plugin.SoundVariant variant)
+        internal static void Play(PlayerAudio playerAudio, ulong guid, Plugin.SoundVariant variant)
         {
-            ulong guid = Plugin.GetPlayerGuid(playerAudio);
             if (_channels.TryGetValue(guid, out Channel previous))
                 previous.stop();
             _channels[guid] = GruntAudio.Play(playerAudio, variant);

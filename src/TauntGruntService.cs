@@ -30,7 +30,7 @@ namespace VoiceGrunts
             int clipIndex = Plugin.PickRandomTauntClipIndex(guid, emoteId, Plugin.GetTauntPoolSize(packId, emoteId));
             Plugin.SoundVariant? taunt = Plugin.PickTaunt(packId, emoteId, clipIndex);
             if (taunt != null)
-                TauntAudio.Play(__instance, taunt);
+                TauntAudio.Play(__instance, guid, taunt);
         }
 
         internal static void Clear() => _emotes.Clear();
