@@ -88,10 +88,9 @@ namespace VoiceGrunts
 
         internal static bool PoolsReady => _poolsReady;
         /// <summary>
-        /// Holds the highest pack id found, not a count. With folders VoicePack1 and VoicePack4
-        /// present it is 4.
+        /// The highest pack id found. With folders VoicePack1 and VoicePack4 present it is 4.
         /// </summary>
-        private static int _installedPackCount;
+        private static int _highestPackId;
         internal static ConfigEntry<int> _selectedVoicePack;
 
         /// <summary>
@@ -101,7 +100,7 @@ namespace VoiceGrunts
         public static int SelectedVoicePack =>
             Mathf.Clamp(_selectedVoicePack.Value, 1, MaxPackCount);
 
-        internal static int InstalledPackCount => _installedPackCount;
+        internal static int HighestPackId => _highestPackId;
 
         /// <summary>
         /// Clamps before storing, so the config file never receives an out-of-range value from this
@@ -230,7 +229,7 @@ namespace VoiceGrunts
 
         /// <summary>
         /// Scans the pack folders early so VoicePackNames has display names before any UI uses
-        /// them. Any exception is logged and swallowed, which leaves _installedPackCount at
+        /// them. Any exception is logged and swallowed, which leaves _highestPackId at
         /// whatever it held before.
         /// </summary>
         private void DiscoverInstalledVoicePacks()
@@ -246,16 +245,16 @@ namespace VoiceGrunts
 
                 // Reset only after the folder is known to exist. If the folder is missing, the
                 // early return keeps the previous value.
-                _installedPackCount = 0;
+                _highestPackId = 0;
                 foreach (int packId in DiscoverPackIds(soundsDir))
                 {
-                    _installedPackCount = Mathf.Max(_installedPackCount, packId);
+                    _highestPackId = Mathf.Max(_highestPackId, packId);
                     string packFolder = Path.Combine(soundsDir, VoicePackPrefix + packId);
                     VoicePackNames.LoadFromPackFolder(packId, packFolder);
                 }
 
-                if (_installedPackCount > 0)
-                    Log.LogInfo($"Voice packs discovered: 1–{_installedPackCount}");
+                if (_highestPackId > 0)
+                    Log.LogInfo($"Voice packs discovered: 1–{_highestPackId}");
             }
             catch (Exception ex)
             {
@@ -708,12 +707,12 @@ namespace VoiceGrunts
             _knockedPools.Clear();
             _divePools.Clear();
             _tauntPools.Clear();
-            _installedPackCount = 0;
+            _highestPackId = 0;
 
             // Ids arrive sorted and already limited to 1–9 by DiscoverPackIds.
             foreach (int packId in DiscoverPackIds(soundsDir))
             {
-                _installedPackCount = Mathf.Max(_installedPackCount, packId);
+                _highestPackId = Mathf.Max(_highestPackId, packId);
                 // The folder path is rebuilt from the number rather than taken from the name found
                 // on disk. A folder named "VoicePack03" yields id 3, but "Sounds/VoicePack3" is
                 // what gets read, and the Exists check skips the pack if that folder is absent.
@@ -778,7 +777,7 @@ namespace VoiceGrunts
                 _tauntPools.Count > 0;
 
             if (_poolsReady)
-                Log.LogInfo($"Voice packs installed: 1–{_installedPackCount} (max selectable: {MaxPackCount})");
+                Log.LogInfo($"Voice packs installed: 1–{_highestPackId} (max selectable: {MaxPackCount})");
             else
                 Log.LogError("No voice pack audio could be loaded.");
         }

@@ -20,8 +20,8 @@ namespace VoiceGrunts
 
         private void Update()
         {
-            if (Input.GetKeyDown(_cycleKey.Value) && Plugin.InstalledPackCount > 0)
-                Plugin.SetSelectedVoicePack(Plugin.SelectedVoicePack % Plugin.InstalledPackCount + 1);
+            if (Input.GetKeyDown(_cycleKey.Value) && Plugin.HighestPackId > 0)
+                Plugin.SetSelectedVoicePack(Plugin.SelectedVoicePack % Plugin.HighestPackId + 1);
         }
 
         private void OnGUI()
