@@ -416,13 +416,12 @@ namespace VoiceGrunts
 
                 // On the server, a value that is no longer encoded (because CmdPlaySwingPrefix
                 // stripped it) is rebuilt from the registry. It uses the stored pack and the
-                // pending swing clip index for that guid, and clipIndex starts at 0.
+                // pending swing clip index for that guid, or index 0 when none is pending.
                 if (NetworkServer.active)
                 {
                     ulong guid = GetPlayerGuid(__instance);
                     int packId = VoicePackRegistry.GetPack(guid);
-                    int clipIndex = 0;
-                    VoicePackRegistry.TryGetPendingSwingClipIndex(guid, out clipIndex);
+                    VoicePackRegistry.TryGetPendingSwingClipIndex(guid, out int clipIndex);
                     normalizedPower = VoicePackRegistry.EncodeSwing(normalizedPower, packId, clipIndex);
                 }
             }
@@ -967,16 +966,14 @@ namespace VoiceGrunts
             string relativePath = GetRelativePath(soundsDir, audioPath);
             FMOD.System system = RuntimeManager.CoreSystem;
 
-            var flags2D = MODE.CREATESAMPLE;
-            RESULT result = system.createSound(audioPath, flags2D, out Sound sound2D);
+            RESULT result = system.createSound(audioPath, MODE.CREATESAMPLE, out Sound sound2D);
             if (result != RESULT.OK)
             {
                 Log.LogError($"FMOD createSound (2D) failed for {relativePath}: {result}");
                 return false;
             }
 
-            var flags3D = MODE.CREATESAMPLE | MODE._3D | MODE._3D_LINEARROLLOFF;
-            result = system.createSound(audioPath, flags3D, out Sound sound3D);
+            result = system.createSound(audioPath, MODE.CREATESAMPLE | MODE._3D | MODE._3D_LINEARROLLOFF, out Sound sound3D);
             if (result != RESULT.OK)
             {
                 Log.LogError($"FMOD createSound (3D) failed for {relativePath}: {result}");
