@@ -121,7 +121,7 @@ namespace VoiceGrunts
         /// GetPlayerInfo tolerates it being null or returning null by falling back to a component
         /// lookup.
         /// </summary>
-        private static AccessTools.FieldRef<PlayerAudio, PlayerInfo> _playerInfoField = null!;
+        private static AccessTools.FieldRef<PlayerAudio, PlayerInfo> _playerInfoField;
 
         /// <summary>
         /// The Overcharged folder is loaded like a swing tier but is absent from SwingPowerTiers.
@@ -747,7 +747,7 @@ namespace VoiceGrunts
                     var variants = new List<SoundVariant>();
                     foreach (string audioPath in audioFiles)
                     {
-                        if (TryLoadVariant(soundsDir, audioPath, out SoundVariant? variant) && variant != null)
+                        if (TryLoadVariant(soundsDir, audioPath, out SoundVariant? variant))
                             variants.Add(variant);
                     }
 
@@ -829,7 +829,7 @@ namespace VoiceGrunts
                     emotePools[emoteId] = pool;
                 }
 
-                if (TryLoadVariant(soundsDir, audioPath, out var variant) && variant != null)
+                if (TryLoadVariant(soundsDir, audioPath, out var variant))
                     pool.Add(variant);
             }
 
@@ -876,7 +876,7 @@ namespace VoiceGrunts
 
             foreach (string audioPath in clips)
             {
-                if (TryLoadVariant(soundsDir, audioPath, out var variant) && variant != null)
+                if (TryLoadVariant(soundsDir, audioPath, out var variant))
                     variants.Add(variant);
             }
         }
@@ -942,7 +942,7 @@ namespace VoiceGrunts
             var variants = new List<SoundVariant>();
             foreach (string audioPath in clips)
             {
-                if (TryLoadVariant(soundsDir, audioPath, out SoundVariant? variant) && variant != null)
+                if (TryLoadVariant(soundsDir, audioPath, out SoundVariant? variant))
                     variants.Add(variant);
             }
 
