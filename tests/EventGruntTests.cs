@@ -1,4 +1,3 @@
-using System.Globalization;
 using Xunit;
 
 namespace VoiceGrunts.Tests
@@ -6,7 +5,7 @@ namespace VoiceGrunts.Tests
     public class EventGruntTests
     {
         private static string PackTwoSwing(uint id) =>
-            $"RpcPlaySwing {id} {VoicePackRegistry.EncodeSwing(1f, 2, 0).ToString(CultureInfo.InvariantCulture)} Normal\n";
+            Example.Swing(id, VoicePackRegistry.EncodeSwing(1f, 2, 0));
 
         [Fact]
         public void AJumpPlaysFromThePlayersPackOnceASwingOfTheirsIsSeen()

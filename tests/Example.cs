@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -52,6 +53,9 @@ namespace VoiceGrunts.Tests
             Assert.True(process.ExitCode == 0, log);
             return (output.Result, log);
         }
+
+        /// <summary>The network line of a swing that the host sends on to its clients.</summary>
+        internal static string Swing(uint id, float power) => $"RpcPlaySwing {id} {power.ToString(CultureInfo.InvariantCulture)} Normal\n";
 
         /// <summary>What FMOD played, in order: "Sounds/VoicePack1/JumpGrunt/jump1.wav 2D" or "... 3D".</summary>
         internal static string[] Plays(string log) =>

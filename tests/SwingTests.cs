@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -7,8 +6,6 @@ namespace VoiceGrunts.Tests
 {
     public class SwingTests
     {
-        private static string Swing(uint id, float power) => $"RpcPlaySwing {id} {power.ToString(CultureInfo.InvariantCulture)} Normal\n";
-
         [Fact]
         public void ASwingPlaysTheSendersPackAndClipOnEveryInstance()
         {
@@ -57,7 +54,7 @@ namespace VoiceGrunts.Tests
         [Fact]
         public void PowerPicksTheTierAndAMissingPackFallsBackToVoicePack1()
         {
-            string missingPack = Swing(5, VoicePackRegistry.EncodeSwing(1f, 7, 0));
+            string missingPack = Example.Swing(5, VoicePackRegistry.EncodeSwing(1f, 7, 0));
             var (_, log) = Example.Run(Example.PluginFolder(), missingPack, "host", 1, "swing", "0.2", "swing", "0.25", "swing", "0.26", "swing", "0.6", "swing", "1");
 
             string[] tiers = Example.Plays(log).Select(play => play.Split('/')[3]).ToArray();
@@ -69,7 +66,7 @@ namespace VoiceGrunts.Tests
         [Fact]
         public void ARawPowerPlaysTheReceiversPackForThatPlayerUntilTheClientStops()
         {
-            string input = Swing(5, VoicePackRegistry.EncodeSwing(1f, 2, 0)) + Swing(5, 0.6f) + Swing(6, 0.6f) + "stop\n" + Swing(5, 0.6f);
+            string input = Example.Swing(5, VoicePackRegistry.EncodeSwing(1f, 2, 0)) + Example.Swing(5, 0.6f) + Example.Swing(6, 0.6f) + "stop\n" + Example.Swing(5, 0.6f);
             var (_, log) = Example.Run(Example.PluginFolder(), input, "client", 1);
 
             Assert.Contains("[Game] player 6: swing 0.6 Normal", log);
